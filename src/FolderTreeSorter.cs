@@ -6,6 +6,16 @@ using System.Linq;
 
 namespace FSFreeSize;
 
+public enum FolderTreeSortColumn
+{
+	Name,
+	Size,
+	Folders,
+	Files,
+	LastChangeTime,
+	DrivePercent
+}
+
 public static class FolderTreeSorter
 {
 	public static FolderTreeSortColumn? CurrentColumn { get; private set; }

@@ -658,7 +658,7 @@ public sealed class FolderViewModel : INotifyPropertyChanged
         // The whole collection is swapped at once so the placeholder disappears in the same change
         // that adds the real children.
         Children = children;
-        FolderTreeSorter.ApplyTo(Children, applyToDescendants: false);
+        FolderTreeSorter.ApplyTo(Children, recursive: false);
 
         foreach (var child in children)
         {
