@@ -10,7 +10,7 @@ public sealed class TempFolder : IDisposable
         Directory.CreateDirectory(Path);
     }
 
-    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FSFreeSize.Tests", Guid.NewGuid().ToString("N"));
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "FSFreeSize.Tests." + Guid.NewGuid().ToString("N"));
 
     /// <summary>
     /// Writes a file of the given length under the folder, creating its folders, and returns its
