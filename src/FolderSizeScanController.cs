@@ -101,7 +101,7 @@ public sealed class FolderSizeScanController
             .Where(path => IsWithin(path, root))
             .ToList())
         {
-            _discoveredDirectories.TryRemove(key, out _);
+            if (_discoveredDirectories.TryRemove(key, out _)) Interlocked.Decrement(ref _directoryCount);
         }
     }
 
@@ -205,8 +205,7 @@ public sealed class FolderSizeScanController
                         Monitor.Wait(_scheduleLock, ParkedRecheckMilliseconds);
                     }
                 }
-                WaitIfPaused();
-                try { RunScan(node!); }
+                try { WaitIfPaused(); RunScan(node!); }
                 finally { EndScan(); }
             }
         }
@@ -514,6 +513,10 @@ public sealed class FolderSizeScanController
         _pauseGate.Set();
         lock (_scheduleLock)
         {
+            // Queued scans will never run, so EndScan balances the BeginScan made for each.
+            foreach (QueuedScan item in _focusQueue.Concat(_backgroundQueue)) EndScan();
+            _focusQueue.Clear();
+            _backgroundQueue.Clear();
             Monitor.PulseAll(_scheduleLock);
         }
         PulseParkedScans();

@@ -128,7 +128,7 @@ namespace FSFreeSize
         private void RefreshDrives_Click(object sender, RoutedEventArgs e)
         {
             ResetAllDriveSessions();
-            LoadDrives(false);
+            LoadDrives(true);
         }
 
         private void PauseContinueCalculations_Click(object sender, RoutedEventArgs e)
@@ -759,11 +759,13 @@ namespace FSFreeSize
             foreach (var folder in removed)
             {
                 // When the file list shows the deleted folder or any folder below it, the list is
-                // emptied so it holds no entries for paths that are gone.
+                // emptied so it holds no entries for paths that are gone, and the pie, which
+                // charts the same folder, falls back to the drive view.
                 if (_filesFolder is not null && IsSameOrBelow(_filesFolder.FullPath, folder.FullPath))
                 {
                     RootFiles.Clear();
                     _filesFolder = null;
+                    _pieFolder = null;
                 }
 
                 var parent = folder.Parent;
