@@ -2,9 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaBrushes = System.Windows.Media.Brushes;
-using MediaColor = System.Windows.Media.Color;
 
 namespace FSFreeSize;
 
@@ -17,7 +14,7 @@ public sealed class PieSlice
     public required string Label { get; init; }
     public required double Percent { get; init; }
     public required long Bytes { get; init; }
-    public required MediaBrush Fill { get; init; }
+    public required Brush Fill { get; init; }
     public bool IsOthers { get; init; }
     public string OthersDescription { get; init; } = "free space, files in the root, smaller folders";
     public string PercentText => $"{Percent:N1} %";
@@ -31,9 +28,9 @@ public static class DriveSharePie
     public const int MaxFolders = 6;
     public const int TooltipDelayMilliseconds = 50;
 
-    private static MediaBrush CreateBrush(byte red, byte green, byte blue)
+    private static Brush CreateBrush(byte red, byte green, byte blue)
     {
-        var brush = new SolidColorBrush(MediaColor.FromRgb(red, green, blue));
+        var brush = new SolidColorBrush(Color.FromRgb(red, green, blue));
         brush.Freeze();
         return brush;
     }
@@ -42,7 +39,7 @@ public static class DriveSharePie
     /// One colour per slot. There must be at least MaxFolders of them, or the free-slot search in
     /// BuildSlices can find nothing and throw.
     /// </summary>
-    private static readonly MediaBrush[] SlotBrushes =
+    private static readonly Brush[] SlotBrushes =
     [
         CreateBrush(0x2A, 0x78, 0xD6),
         CreateBrush(0xEB, 0x68, 0x34),
@@ -52,8 +49,8 @@ public static class DriveSharePie
         CreateBrush(0x00, 0x83, 0x00)
     ];
 
-    private static readonly MediaBrush OthersBrush = CreateBrush(0xC3, 0xC2, 0xB7);
-    private static readonly MediaBrush GapBrush = MediaBrushes.White;
+    private static readonly Brush OthersBrush = CreateBrush(0xC3, 0xC2, 0xB7);
+    private static readonly Brush GapBrush = Brushes.White;
 
     /// <summary>
     /// Mutates slotMemory: new folders get their slot recorded, and entries are never removed. A
