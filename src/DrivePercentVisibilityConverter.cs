@@ -11,12 +11,12 @@ public sealed class DrivePercentVisibilityConverter : IMultiValueConverter
     {
         // Missing or non-double values count as 0, so an empty binding makes a 0 >= 0 comparison
         // and shows the element.
-        double usedPercent = values.Length > 0 && values[0] is double usedValue ? usedValue : 0;
-        double maximumPercent = values.Length > 1 && values[1] is double maximumValue ? maximumValue : 0;
+        double drivePercent = values.Length > 0 && values[0] is double driveValue ? driveValue : 0;
+        double minimumPercent = values.Length > 1 && values[1] is double minimumValue ? minimumValue : 0;
         const double epsilon = 1e-7;
-        // The epsilon lets a drive whose used percent equals the maximum still match despite
+        // The epsilon lets a folder whose drive percent equals the minimum still match despite
         // floating-point rounding.
-        return usedPercent + epsilon >= maximumPercent ? Visibility.Visible : Visibility.Collapsed;
+        return drivePercent + epsilon >= minimumPercent ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
