@@ -36,17 +36,11 @@ public static class FolderTreeSorter
 		{
 			// Non-folder rows always sort after real folders, whatever the column or direction,
 			// because this key is applied before the column comparer.
-			IOrderedEnumerable<FolderSortItem> itemsOrderedByType
-				= folders.Select((folder, index) => new FolderSortItem(folder, index))
-					 .OrderBy(item => !item.Folder.IsRealFolder ? 1 : 0);
-
-			IOrderedEnumerable<FolderSortItem> itemsOrderedByTypeAndName
-				= itemsOrderedByType.ThenBy(
-					item => item,
-					new FolderSortItemComparer(CurrentColumn!.Value, CurrentDirection));
-
 			List<FolderViewModel> reorderedFolders
-				= itemsOrderedByTypeAndName.ThenBy(item => item.Index)
+				= folders.Select((folder, index) => new FolderSortItem(folder, index))
+					 .OrderBy(item => !item.Folder.IsRealFolder ? 1 : 0)
+					 .ThenBy(item => item, new FolderSortItemComparer(CurrentColumn.Value, CurrentDirection))
+					 .ThenBy(item => item.Index)
 					 .Select(item => item.Folder)
 					 .ToList();
 
