@@ -320,12 +320,7 @@ public sealed class FolderViewModel : INotifyPropertyChanged
         get => _latestFileWriteTime;
         private set
         {
-            // The change is raised only when null-ness differs or both values have a value and
-            // those values differ.
-            var same = (_latestFileWriteTime == null) == (value == null)
-                && (_latestFileWriteTime == null || _latestFileWriteTime.Value == value!.Value);
-
-            if (same)
+            if (_latestFileWriteTime == value)
             {
                 return;
             }
@@ -485,7 +480,7 @@ public sealed class FolderViewModel : INotifyPropertyChanged
 
     private static FolderViewModel CreateMessageItem(string message, string fullPath, FolderViewModel parent)
     {
-        var item = new FolderViewModel
+        return new FolderViewModel
         {
             Name = message,
             FullPath = fullPath,
@@ -494,8 +489,6 @@ public sealed class FolderViewModel : INotifyPropertyChanged
             SizeText = string.Empty,
             _parent = parent
         };
-
-        return item;
     }
 
     public static FolderViewModel CreateHiddenFoldersPlaceholder(string name)
