@@ -1028,7 +1028,7 @@ namespace FSFreeSize
 
             var view = CollectionViewSource.GetDefaultView(RootFiles);
             view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(new SortDescription(_lastFileSortProperty!, _lastFileSortDirection));
+            view.SortDescriptions.Add(new SortDescription(_lastFileSortProperty, _lastFileSortDirection));
             view.Refresh();
         }
 
